@@ -2240,7 +2240,7 @@ namespace ZenraRo
                 string key = path + "|" + ws.Name;
                 if (workbook != null)
                 {
-                    Marshal.ReleaseComObject(workbook);
+                    Release(workbook);
                 }
                 return key;
             }
