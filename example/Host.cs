@@ -132,9 +132,10 @@ namespace ZenraRo.Example
             string[] parts = text.Split(new[] { ' ' }, 2);
             Excel.Range cells = Sheet.Range[parts[0]];
             string value = parts.Length > 1 ? parts[1] : string.Empty;
-            int arrow = value.IndexOf(" -> ", StringComparison.Ordinal);
+            // The line comes trimmed, so a formula showing "" ends in " ->".
+            int arrow = (value + " ").IndexOf(" -> ", StringComparison.Ordinal);
             if (value.StartsWith("=", StringComparison.Ordinal) && arrow > 0)
-                cells.SetFormulaShowing(value.Substring(0, arrow), Shown(value.Substring(arrow + 4)));
+                cells.SetFormulaShowing(value.Substring(0, arrow), Shown(value.Substring(Math.Min(arrow + 4, value.Length))));
             else
                 cells.Value2 = value.Length == 0 ? null : value;
         }
