@@ -400,6 +400,16 @@ namespace Microsoft.Office.Interop.Excel
                 Sheet.DeleteRows(r.Top, r.Bottom, r.Left, r.Right);
         }
 
+        /// <summary>True when every cell of the range is in a merged block, false when none is, null for some.</summary>
+        public dynamic MergeCells
+        {
+            get
+            {
+                long merged = Rects.Sum(r => Sheet.merged.Sum(m => r.Meet(m)?.Cells ?? 0));
+                return merged == 0 ? false : merged == Rects.Sum(r => r.Cells) ? true : (object)null;
+            }
+        }
+
         /// <summary>Splits the merged blocks that touch the range into single cells.</summary>
         public void UnMerge()
         {

@@ -80,7 +80,7 @@ namespace Microsoft.Office.Interop.Excel
             return rects ?? throw Refs.Fail("Method 'Range' of object '_Worksheet' failed");
         }
 
-        /// <summary>The block from the first to the last row and column that hold anything; A1 when none do.</summary>
+        /// <summary>The block from the first to the last row and column that hold anything or are merged; A1 when none do.</summary>
         public Range UsedRange
         {
             get
@@ -92,6 +92,8 @@ namespace Microsoft.Office.Interop.Excel
                         Rect one = new Rect(cell.Row, cell.Column, cell.Row, cell.Column);
                         used = used == null ? one : Rect.Bound(used.Value, one);
                     }
+                foreach (Rect block in merged)
+                    used = used == null ? block : Rect.Bound(used.Value, block);
                 return new Range(this, used ?? new Rect(1, 1, 1, 1));
             }
         }
