@@ -131,8 +131,10 @@ namespace Microsoft.Office.Interop.Excel
 
             sheet.locked = file.IsProtected;
             sheet.zoom = file.SheetView.ZoomScale > 0 ? file.SheetView.ZoomScale : 100;
-            sheet.view = file.SheetView.View == XLSheetViewOptions.PageBreakPreview ? XlWindowView.xlPageBreakPreview
-                : file.SheetView.View == XLSheetViewOptions.PageLayout ? XlWindowView.xlPageLayoutView : XlWindowView.xlNormalView;
+            // ClosedXML does not read a sheet's view back from a file: it is read from the part.
+            X.SheetViewValues? view = part.Worksheet.GetFirstChild<X.SheetViews>()?.GetFirstChild<X.SheetView>()?.View?.Value;
+            sheet.view = view == X.SheetViewValues.PageBreakPreview ? XlWindowView.xlPageBreakPreview
+                : view == X.SheetViewValues.PageLayout ? XlWindowView.xlPageLayoutView : XlWindowView.xlNormalView;
             if (file.SheetView.TopLeftCellAddress is IXLAddress corner && corner.RowNumber > 0)
             {
                 sheet.scrollRow = corner.RowNumber;
