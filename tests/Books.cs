@@ -2,9 +2,9 @@ using System;
 using System.IO;
 using System.Linq;
 using ClosedXML.Excel;
+using DocumentFormat.OpenXml.Packaging;
 using Microsoft.Office.Interop.Excel;
 using ZenraRo.Example;
-using DocumentFormat.OpenXml.Packaging;
 using X = DocumentFormat.OpenXml.Spreadsheet;
 
 namespace ZenraRo.Tests
