@@ -14,12 +14,12 @@ namespace ZenraRo.Tests
         public void AddTextPutsTextAfterAndBefore()
         {
             Host host = Desk.Start();
-            Desk.Run(host, "new\nset A1 ab\nset A2 5\nselect A1:A3\npress toolAddText", Desk.Fill("-z", 0));
-            Assert.Equal(new object[] { "ab-z", "5-z", null }, new[] { "A1", "A2", "A3" }.Select(a => Value(host, a)));
+            Desk.Run(host, "new\nset A1 ab\nset A2 5\nset A3 3/1/2026\nselect A1:A4\npress toolAddText", Desk.Fill("-z", 0));
+            Assert.Equal(new object[] { "ab-z", "5-z", "3/1/2026-z", null }, new[] { "A1", "A2", "A3", "A4" }.Select(a => Value(host, a)));
             Desk.Run(host, "press toolAddText", Desk.Fill("<", 1));
             Assert.Equal("<ab-z", Value(host, "A1"));
             Assert.Equal("<5-z", Value(host, "A2"));
-            Assert.Equal(new[] { "2 cells changed.", "2 cells changed." }, Desk.Said);
+            Assert.Equal(new[] { "3 cells changed.", "3 cells changed." }, Desk.Said);
         }
 
         [Fact]
@@ -103,12 +103,13 @@ namespace ZenraRo.Tests
         public void RoundLeavesFormulasUnlessTicked()
         {
             Host host = Desk.Start();
-            Desk.Run(host, "new\nset A1 1.2345\nset A2 =ROUND(A1*2,1) -> 2.5\nselect A1:A2\npress toolRound", Desk.Fill(2, false));
+            Desk.Run(host, "new\nset A1 1.2345\nset A2 =ROUND(A1*2,1) -> 2.5\nset A3 3/1/2026 13:45\nselect A1:A3\npress toolRound", Desk.Fill(2, false));
             Assert.Equal(1.23, Value(host, "A1"));
             Assert.True(Desk.Do(() => (bool)host.Excel.ActiveSheet.Range["A2"].HasFormula));
             Desk.Run(host, "press toolRound", Desk.Fill(1, true));
             Assert.Equal(1.2, Value(host, "A1"));
             Assert.Equal(2.5, Value(host, "A2"));
+            Assert.Equal(new System.DateTime(2026, 3, 1, 13, 45, 0).ToOADate(), Value(host, "A3"));
             Assert.False(Desk.Do(() => (bool)host.Excel.ActiveSheet.Range["A2"].HasFormula));
             Assert.Equal(new[] { "1 number rounded.\n1 cell with a formula left alone.", "2 numbers rounded." }, Desk.Said);
         }

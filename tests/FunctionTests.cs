@@ -60,20 +60,23 @@ namespace ZenraRo.Tests
                 data.Cell("D3").FormulaA1 = "SUM(B1:B2)";
                 data.Cell("D4").FormulaA1 = "GetWell(B9)";
                 data.Range("D5").FormulaArrayA1 = "GetWell(B1:B2)";
+                data.Cell("D6").FormulaA1 = "CONCATENATE(\"GetWell(\",B1)";
             });
             Books.Shows(path, "Data", "D1", "42");
             Books.Shows(path, "Data", "D2", "007", X.CellValues.String);
             Books.Shows(path, "Data", "D3", "2");
             Books.Shows(path, "Data", "D4", "#N/A", X.CellValues.Error);
             Books.Shows(path, "Data", "D5", "7");
+            Books.Shows(path, "Data", "D6", "GetWell(2", X.CellValues.String);
             Host host = Desk.Start();
-            string printed = Desk.Run(host, "open " + path + "\npress toolFunctionsToValues\ndump D1:D5", Desk.Fill(1));
-            // The error and the array formula stay formulas; so does SUM, which is no Selnoren function.
+            string printed = Desk.Run(host, "open " + path + "\npress toolFunctionsToValues\ndump D1:D6", Desk.Fill(1));
+            // The error and the array formula stay formulas; so do SUM and a name in quotes, which call no Selnoren function.
             Assert.Contains("    D1 42 (Double), shows \"42\"", printed);
             Assert.Contains("    D2 007 (String), shows \"007\"", printed);
             Assert.Contains("    D3 2 (Double), formula =SUM(B1:B2), shows \"2\"", printed);
             Assert.Contains("formula =GetWell(B9), shows \"#N/A\"", printed);
             Assert.Contains("    D5 7 (Double), formula =GetWell(B1:B2), shows \"7\"", printed);
+            Assert.Contains("formula =CONCATENATE(\"GetWell(\",B1)", printed);
             Assert.Equal(new[] { "Replace 3 formulas by what they show now?\n\nThis cannot be undone.", "2 formulas turned into values.\n"
                 + "2 formulas left as formulas: an error, an array formula or a protected sheet." }, Desk.Said);
         }
@@ -90,6 +93,9 @@ namespace ZenraRo.Tests
             Assert.DoesNotMatch(calls, "=Other.GetWell(A1)");
             Assert.DoesNotMatch(calls, "=GetWells(A1)");
             Assert.DoesNotMatch(calls, "=GetWell+1");
+            // Nor inside quoted text, where a doubled quote stands for one.
+            Assert.DoesNotMatch(calls, "=CONCATENATE(\"GetWell(\",B1)");
+            Assert.Matches(calls, "=\"a\"\"\"&GetWell(A1)");
         }
     }
 }

@@ -24,7 +24,7 @@ namespace ZenraRo.Tools
             Outcome done = new Outcome();
             if (string.IsNullOrEmpty(text)) return done;
 
-            // The false passed to Each is the same for every text tool; only AddDays passes true.
+            // The false passed to Each is the same for every text tool; only AddDays and Round pass true.
             foreach (Visited visit in Sel.Each(Sel.VisibleInUse(selection), false))
             {
                 // An empty cell and a cell showing no text are both passed over, so the added text
@@ -36,7 +36,8 @@ namespace ZenraRo.Tools
                 if (visit.IsError)    { done.Skipped  += 1; continue; }
 
                 // The text is joined to what the cell shows, not to its raw value.
-                visit.Cell.Value2 = before ? text + visit.Text : visit.Text + text;
+                string shown = Convert.ToString(visit.Cell.Text);
+                visit.Cell.Value2 = before ? text + shown : shown + text;
                 done.Changed += 1;
             }
             return done;
@@ -317,15 +318,15 @@ namespace ZenraRo.Tools
 
             Excel.WorksheetFunction functions = target.Application.WorksheetFunction;
 
-            foreach (Visited visit in Sel.Each(target, false))
+            foreach (Visited visit in Sel.Each(target, true))
             {
-                // Only numbers are rounded; dates reach here as DateTime through Each, so they are
-                // not touched.
-                if (!(visit.Value is double)) continue;
+                // Only numbers are rounded (a currency cell's as Decimal); dates reach here as DateTime
+                // through Each, so they are not touched.
+                if (!(visit.Value is double) && !(visit.Value is decimal)) continue;
 
                 if (visit.HasFormula && !alsoFormulas) { done.Formulas += 1; continue; }
 
-                double was = (double)visit.Value;
+                double was = Convert.ToDouble(visit.Value);
                 // The worksheet's ROUND rounds halves away from zero, which .NET's Math.Round does
                 // not do by default.
                 double rounded = functions.Round(was, digits);

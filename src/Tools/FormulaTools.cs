@@ -14,7 +14,8 @@ namespace ZenraRo.Tools
         /// <summary>
         /// A pattern that finds a call of any of the functions, under its own
         /// name or after the former prefix, without case. A name that is only
-        /// the tail of a longer name, such as MyGetWell(, is not a call.
+        /// the tail of a longer name, such as MyGetWell(, is not a call, nor is
+        /// a name inside quoted text, which an odd number of quotes comes before.
         /// </summary>
         public static Regex Calls(IEnumerable<string> names, string formerPrefix)
         {
@@ -23,7 +24,7 @@ namespace ZenraRo.Tools
                 if (!string.IsNullOrEmpty(name)) alternatives.Add(Regex.Escape(name));
             // With no names the pattern can never match.
             if (alternatives.Count == 0) return new Regex("(?!)");
-            return new Regex(@"(?<![\w.])(?:" + Regex.Escape(formerPrefix) + ")?(?:"
+            return new Regex(@"(?<=^(?:[^""]*""[^""]*"")*[^""]*)(?<![\w.])(?:" + Regex.Escape(formerPrefix) + ")?(?:"
                 + string.Join("|", alternatives.ToArray()) + @")\s*\(",
                 RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         }
