@@ -13,7 +13,8 @@ namespace ZenraRo.Example
         public static void Main()
         {
             Application.EnableVisualStyles();
-            Form window = new Form { Text = "Excel (stand-in)", ClientSize = new Size(900, 260) };
+            // At the screen's centre, so that the windows centred on it open inside the screen.
+            Form window = new Form { Text = "Excel (stand-in)", ClientSize = new Size(900, 260), StartPosition = FormStartPosition.CenterScreen };
             TabControl tabs = new TabControl { Dock = DockStyle.Top, Height = 150 };
             TextBox log = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
             window.Controls.Add(log);
