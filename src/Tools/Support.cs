@@ -152,8 +152,10 @@ namespace ZenraRo.Tools
             rows.SetColumnSpan(buttons, 2);
             // Mono gives the auto-sized columns no width for controls that span both, so the table
             // is made as wide as its widest control, as Windows lays it out anyway.
+            int widest = 0;
             foreach (Control control in rows.Controls)
-                rows.MinimumSize = new Size(Math.Max(rows.MinimumSize.Width, control.PreferredSize.Width + control.Margin.Horizontal), 0);
+                widest = Math.Max(widest, control.PreferredSize.Width + control.Margin.Horizontal);
+            rows.MinimumSize = new Size(widest, 0);
 
             // Enter confirms and Escape cancels the dialog.
             AcceptButton = ok;
