@@ -639,10 +639,10 @@ namespace ZenraRo
                     }
                     else
                     {
-                        // Any rule here that is not a candidate sets this flag, including rules
-                        // that merely fail the match. Marker filtering below then runs only when
-                        // every rule on the cell was a candidate.
-                        unreadable = true;
+                        // Only a rule that cannot be read as a FormatCondition sets this flag; a
+                        // rule that merely fails the match does not. Marker filtering below then
+                        // runs whenever every rule on the cell was readable.
+                        unreadable |= rule == null;
                         Release(item);
                     }
                 }
@@ -1568,12 +1568,12 @@ namespace ZenraRo
                     return false;
                 }
 
-                // The parked rule is the first one confined to the last cell alone.
+                // The parked rule is the first marked one confined to the last cell alone.
                 for (int index = 1; index <= count && parked == null; index++)
                 {
                     object item = conditions.Item(index);
                     Excel.FormatCondition rule = item as Excel.FormatCondition;
-                    if (rule != null && AppliesToCellOnly(rule, last))
+                    if (rule != null && AppliesToCellOnly(rule, last) && HasMarker(rule))
                     {
                         parked = rule;
                     }

@@ -1,6 +1,8 @@
 using System.Linq;
 using Xunit;
 using ZenraRo.Example;
+using ZenraRo.Tools;
+using Excel = Microsoft.Office.Interop.Excel;
 
 namespace ZenraRo.Tests
 {
@@ -72,6 +74,10 @@ namespace ZenraRo.Tests
             Assert.Contains("comment \"other A1 (size 16)\"", cells);
             Assert.Contains("comment \"A1 (size 14)\"", cells);
             Assert.Contains("comment \"C3 (size 12)\"", cells);
+            // A range on one of several sheets holds none of the other sheets' comments.
+            Assert.Equal(1, Desk.Do(() => CommentTools.SetFont(new Excel.Worksheet[] { host.Excel.ActiveWorkbook.Worksheets["Other"],
+                host.Excel.ActiveSheet }, host.Excel.ActiveSheet.Range["C3"], 10, false).Changed));
+            Assert.Contains("comment \"other A1 (size 16)\"", Desk.Run(host, "dump"));
         }
 
         [Fact]

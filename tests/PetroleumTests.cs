@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -39,6 +41,24 @@ namespace ZenraRo.Tests
             Click("From Cell", 1);
             Assert.Equal("Cell C3 holds no number.", Desk.Said.Single());
             Assert.Equal("5.5 | 10,000 | 0.029386 | 293.86", Shown());
+            // Where the comma is the decimal sign, a point in a cell's text or in a box is still
+            // the decimal point, while the window's grouped 10.000 reads back as ten thousand.
+            CultureInfo was = Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                // The culture flows with each call onto the window thread.
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                host = Desk.Start();
+                Desk.Run(host, "new\nset B2 '6.5\nselect B2\npress petroCapacity");
+                Click("From Cell");
+                Assert.Equal("6,5 | 10.000 | 0,041043 | 410,43", Shown());
+                Desk.Do(() => Control<TextBox>("6,5").Text = "5.5");
+                Assert.Equal("5.5 | 10.000 | 0,029386 | 293,86", Shown());
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = was;
+            }
         }
 
         [Fact]

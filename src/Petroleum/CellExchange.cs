@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Text.RegularExpressions;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace ZenraRo.Petroleum
@@ -16,14 +17,28 @@ namespace ZenraRo.Petroleum
             object v = ( (Excel.Range)cell.Cells[ 1, 1 ] ).Value2;
             if ( v is double d )
                 return d;
-            // Text is tried in the user's culture first, thousands separators allowed, then in the
-            // invariant culture, so "1.5" still reads where the comma is the decimal sign.
+            // Text is tried in the user's culture first, thousands separators allowed where Styles
+            // finds them in their places, then in the invariant culture, so "1.5" still reads where
+            // the comma is the decimal sign.
             if ( v is string t &&
-                 ( double.TryParse( t, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out double n ) ||
+                 ( double.TryParse( t, Styles( t ), CultureInfo.CurrentCulture, out double n ) ||
                    double.TryParse( t, NumberStyles.Float, CultureInfo.InvariantCulture, out n ) ) )
                 return n;
             // Empty cells, booleans, errors and unparsable text all answer null.
             return null;
+        }
+
+        /// <summary>
+        /// How text is read in the user's culture: with thousands separators only where each
+        /// stands before a group of three digits, as in "1,234.5" or "1.234,5". "1.5" is then
+        /// not read as 15 where the point separates thousands, and falls to the invariant culture.
+        /// </summary>
+        internal static NumberStyles Styles( string text )
+        {
+            NumberFormatInfo format = CultureInfo.CurrentCulture.NumberFormat;
+            string grouped = @"^\s*[-+]?\d{1,3}(" + Regex.Escape( format.NumberGroupSeparator ) + @"\d{3})+(" +
+                             Regex.Escape( format.NumberDecimalSeparator ) + @"\d*)?([eE][-+]?\d+)?\s*$";
+            return Regex.IsMatch( text, grouped ) ? NumberStyles.Float | NumberStyles.AllowThousands : NumberStyles.Float;
         }
 
         /// <summary>

@@ -393,9 +393,10 @@ namespace ZenraRo.Petroleum
         /// <summary>Reads whatever the person typed, in this culture or in the invariant one.</summary>
         private static bool Read(string text, out double value)
         {
-            // The current culture is tried first and may take thousands separators; the invariant
-            // one takes a point as the decimal separator when the culture does not.
-            return double.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value) ||
+            // The current culture is tried first and takes thousands separators in their places
+            // (CellExchange.Styles); the invariant one takes a point as the decimal separator when
+            // the culture does not.
+            return double.TryParse(text, CellExchange.Styles(text), CultureInfo.CurrentCulture, out value) ||
                    double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
         }
 

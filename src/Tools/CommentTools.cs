@@ -29,9 +29,10 @@ namespace ZenraRo.Tools
                 if (within != null)
                 {
                     // Parent is the cell the comment sits on; Intersect gives null where it is
-                    // outside the range.
+                    // outside the range. A range on another sheet holds none of this sheet's
+                    // comments, and Intersect fails across sheets.
                     Excel.Range spot = (Excel.Range)comment.Parent;
-                    if (app.Intersect(spot, within) == null)
+                    if (within.Worksheet.Name != ws.Name || app.Intersect(spot, within) == null)
                         continue;
                 }
 
