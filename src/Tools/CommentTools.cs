@@ -23,16 +23,19 @@ namespace ZenraRo.Tools
         {
             List<Excel.Comment> kept = new List<Excel.Comment>();
             Excel.Application app = ws.Application;
+            // A range on another sheet holds none of this sheet's comments, and Intersect fails
+            // across sheets.
+            if (within != null && within.Worksheet.Name != ws.Name)
+                return kept;
 
             foreach (Excel.Comment comment in ws.Comments)
             {
                 if (within != null)
                 {
                     // Parent is the cell the comment sits on; Intersect gives null where it is
-                    // outside the range. A range on another sheet holds none of this sheet's
-                    // comments, and Intersect fails across sheets.
+                    // outside the range.
                     Excel.Range spot = (Excel.Range)comment.Parent;
-                    if (within.Worksheet.Name != ws.Name || app.Intersect(spot, within) == null)
+                    if (app.Intersect(spot, within) == null)
                         continue;
                 }
 
