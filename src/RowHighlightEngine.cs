@@ -593,7 +593,7 @@ namespace ZenraRo
             {
                 // Application.Union takes thirty range arguments, and the unused ones are passed
                 // as Type.Missing.
-                return (Excel.Range)application.Union(a, b, Type.Missing, Type.Missing,
+                return application.Union(a, b, Type.Missing, Type.Missing,
                     Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
                     Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
                     Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,

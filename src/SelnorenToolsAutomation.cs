@@ -19,7 +19,7 @@ namespace ZenraRo {
             && Globals.ThisAddIn.RibbonInstance.ActivateTab(tabId);
 
         /// <summary>All tool identifiers, comma separated.</summary>
-        public string Tools => string.Join(",", new List<string>(ToolCommands.Ids).ToArray());
+        public string Tools => string.Join(",", ToolCommands.Ids);
 
         /// <summary>When the functions finished loading.</summary>
         public string FunctionsLoadedAt => Globals.ThisAddIn.FunctionsLoadedAt;

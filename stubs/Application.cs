@@ -8,14 +8,8 @@ using Microsoft.Office.Core;
 
 namespace Microsoft.Office.Interop.Excel
 {
-    /// <summary>The part of Application that the add-in calls through the _Application interface.</summary>
-    public interface _Application
-    {
-        Range Intersect(Range Arg1, Range Arg2);
-    }
-
     /// <summary>An Excel with its open workbooks; new Application() has none.</summary>
-    public class Application : _Application
+    public class Application
     {
         internal readonly List<Workbook> books = new List<Workbook>();
         Workbook active;

@@ -91,7 +91,7 @@ namespace ZenraRo.Petroleum
             Excel.Range block = Block( at, rows, columns );
             // CountA counts any non-empty cell, text, errors and formulas returning "" included,
             // not just numbers.
-            return Convert.ToDouble( at.Application.WorksheetFunction.CountA( block ) ) > 0;
+            return at.Application.WorksheetFunction.CountA( block ) > 0;
         }
 
         /// <summary>

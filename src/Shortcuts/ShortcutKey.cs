@@ -210,13 +210,13 @@ namespace ZenraRo.Shortcuts
                 Keys key = keys & Keys.KeyCode;
                 if (key >= Keys.D0 && key <= Keys.D9)
                 {
-                    return ((int)(key - Keys.D0)).ToString(CultureInfo.InvariantCulture);
+                    return (key - Keys.D0).ToString(CultureInfo.InvariantCulture);
                 }
                 if (IsFunctionKey)
                 {
-                    return "F" + ((int)(key - Keys.F1) + 1).ToString(CultureInfo.InvariantCulture);
+                    return "F" + (key - Keys.F1 + 1).ToString(CultureInfo.InvariantCulture);
                 }
-                return ((char)('A' + (int)(key - Keys.A))).ToString();
+                return ((char)('A' + (key - Keys.A))).ToString();
             }
         }
 

@@ -136,7 +136,7 @@ namespace ZenraRo.Tools
             // The selection is cut to the used rows, so a whole-column selection does not walk
             // every row on the sheet.
             Excel.Range stretch = ws.Application.Intersect(
-                selection, ws.UsedRange.EntireRow) as Excel.Range;
+                selection, ws.UsedRange.EntireRow);
             stretch = Sel.Visible(stretch);
             if (stretch == null) return done;
 

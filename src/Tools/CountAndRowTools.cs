@@ -126,9 +126,9 @@ namespace ZenraRo.Tools
             // sheet's row count. For example, from row 1,048,570, a count of 8 needs row 1,048,577
             // and is refused.
             if (count < 1
-                || (long)anchor.Row + (long)count - 1 > ((Worksheet)anchor.Worksheet).Rows.Count)
+                || (long)anchor.Row + (long)count - 1 > anchor.Worksheet.Rows.Count)
                 return null;
-            return ((Range)anchor.Resize[count, 1]);
+            return anchor.Resize[count, 1];
         }
 
         // One value per row, beneath `top`, in a single write.
@@ -173,7 +173,7 @@ namespace ZenraRo.Tools
             {
                 n++;
                 // Only the selected cells of the row are painted, not the whole sheet row.
-                Range line = (((Microsoft.Office.Interop.Excel._Application)app).Intersect(target, (Range)sheet.Rows[row]));
+                Range line = app.Intersect(target, (Range)sheet.Rows[row]);
                 if (line == null) continue;
                 // Parity follows the position among visible used rows, not the sheet row number,
                 // so hidden rows do not break the banding.

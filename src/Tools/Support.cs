@@ -205,7 +205,7 @@ namespace ZenraRo.Tools
     static class Sel
     {
         /// <summary>Excel's constant for "no fill".</summary>
-        public const Int32 NoFill = -4142; // XlColorIndex.xlColorIndexNone
+        public const Int32 NoFill = (Int32)Excel.XlColorIndex.xlColorIndexNone;
 
         /// <summary>Number of cells, or 0 when there is no selection.</summary>
         public static Int64 Count(Excel.Range range)
@@ -221,10 +221,10 @@ namespace ZenraRo.Tools
         public static Excel.Range InUse(Excel.Range range)
         {
             if (range == null) return null;
-            Excel.Worksheet sheet = (Excel.Worksheet)range.Worksheet;
+            Excel.Worksheet sheet = range.Worksheet;
             // Intersect returns null when the range lies wholly outside the used area, and Visible
             // then passes that null on.
-            return (Excel.Range)sheet.Application.Intersect(range, sheet.UsedRange);
+            return sheet.Application.Intersect(range, sheet.UsedRange);
         }
 
         /// <summary>
@@ -323,7 +323,7 @@ namespace ZenraRo.Tools
             // This is checked before Offset, which would throw on a column that falls off the
             // sheet; column 1 with -1 gives null.
             if (column < 1 || column > cell.Worksheet.Columns.Count) return null;
-            return (Excel.Range)cell.Offset[0, columns];
+            return cell.Offset[0, columns];
         }
 
         /// <summary>
