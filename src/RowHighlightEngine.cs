@@ -348,7 +348,7 @@ namespace ZenraRo
         private static List<RowBand> GetTargetRows(Excel.Range selection, Excel.Range activeCell, int sheetRows)
         {
             List<RowBand> bands = new List<RowBand>();
-            bool sweeping = false;
+            bool collapse = false;
 
             Excel.Areas areas = null;
 
@@ -359,10 +359,10 @@ namespace ZenraRo
 
                 if (count > MaxSelectionAreas)
                 {
-                    sweeping = true;
+                    collapse = true;
                 }
 
-                for (int index = 1; index <= count && !sweeping; index++)
+                for (int index = 1; index <= count && !collapse; index++)
                 {
                     Excel.Range area = null;
 
@@ -375,7 +375,7 @@ namespace ZenraRo
                         // every row of the sheet.
                         if (rows >= sheetRows)
                         {
-                            sweeping = true;
+                            collapse = true;
                             continue;
                         }
 
@@ -387,13 +387,13 @@ namespace ZenraRo
                     }
                 }
 
-                if (!sweeping && count == 1 && bands[0].Last > bands[0].First &&
+                if (!collapse && count == 1 && bands[0].Last > bands[0].First &&
                     IsAllOfActiveData(selection, activeCell))
                 {
-                    sweeping = true;
+                    collapse = true;
                 }
 
-                if (sweeping)
+                if (collapse)
                 {
                     // With no active cell, the first row of the selection stands in.
                     int row = activeCell != null ? activeCell.Row : selection.Row;
@@ -733,9 +733,9 @@ namespace ZenraRo
                 // Font settings are applied only when the new rule is alone on its holder cell. A
                 // non-empty first cell gets only the fill unless an empty cell can be borrowed for
                 // the font.
-                bool created = CountRules(first) == 0;
+                bool alone = CountRules(first) == 0;
 
-                if (!created && (style.Bold || style.UseFontColor))
+                if (!alone && (style.Bold || style.UseFontColor))
                 {
                     // The rule is created on the borrowed cell and then moved onto the rows. The
                     // lease is returned in the finally, after the move.
@@ -743,7 +743,7 @@ namespace ZenraRo
                     if (fontHolder != null)
                     {
                         holder = fontHolder.Cell;
-                        created = true;
+                        alone = true;
                     }
                 }
 
@@ -767,7 +767,7 @@ namespace ZenraRo
                 // highlight.
                 rule.StopIfTrue = false;
 
-                if (created)
+                if (alone)
                 {
                     try
                     {
@@ -870,11 +870,11 @@ namespace ZenraRo
         {
             if (state != null)
             {
-                int notCleared;
+                int deleted;
                 // Clean only when exactly one rule was found and the sheet count fell by exactly
                 // the number deleted. Anything else leads to a search for strays in our fill.
-                bool cleared = RemoveKnownRule(sheet, state, out notCleared) == 1 &&
-                    CountRules(sheet.Cells) == state.RuleCount - notCleared;
+                bool cleared = RemoveKnownRule(sheet, state, out deleted) == 1 &&
+                    CountRules(sheet.Cells) == state.RuleCount - deleted;
                 sheetStates.Remove(sheetKey);
                 if (!cleared)
                 {
@@ -1787,24 +1787,24 @@ namespace ZenraRo
 
                     try
                     {
-                        Excel.FormatCondition ours2 = null;
+                        Excel.FormatCondition marked = null;
                         foreach (Excel.FormatCondition rule in rules)
                         {
                             if (HasMarker(rule))
                             {
-                                ours2 = rule;
+                                marked = rule;
                                 break;
                             }
                         }
 
-                        if (ours2 == null)
+                        if (marked == null)
                         {
                             break;
                         }
 
                         if (holder != null)
                         {
-                            ours2.ModifyAppliesToRange(holder.Cell);
+                            marked.ModifyAppliesToRange(holder.Cell);
                             // Stops once a deletion is refused, so a rule is not moved repeatedly.
                             if (!DeleteSoleRule(holder.Cell, true))
                             {
@@ -1813,7 +1813,7 @@ namespace ZenraRo
                         }
                         else
                         {
-                            ParkRule(sheet, ours2);
+                            ParkRule(sheet, marked);
                         }
 
                         moved++;
