@@ -1161,8 +1161,8 @@ namespace ZenraRo.Petroleum
             double weightSi = weight * Q.G;               // N/m
             // This is the radial clearance between pipe and hole, half the difference in diameter.
             // It is more than zero because of the check on the hole above.
-            double radius = (hole - od) / 2d;             // clearance
-            double sinusoidal = 2d * Math.Sqrt(SteelModulus * moment * weightSi * Math.Sin(angle) / radius);
+            double clearance = (hole - od) / 2d;
+            double sinusoidal = 2d * Math.Sqrt(SteelModulus * moment * weightSi * Math.Sin(angle) / clearance);
 
             o["weight"] = weight;
             o["sinusoidal"] = sinusoidal;

@@ -59,10 +59,10 @@ namespace ZenraRo.Petroleum
                 if ( numbers.Count >= most )
                     break;
                 // The part of this area that the sheet has something to say for:
-                Excel.Range has = sheet.Application.Intersect( area, filled );
-                if ( has == null )
+                Excel.Range inUse = sheet.Application.Intersect( area, filled );
+                if ( inUse == null )
                     continue;
-                object v = has.Value2;
+                object v = inUse.Value2;
                 // A single-cell range gives Value2 as a scalar, not an array; Excel's arrays are
                 // 1-based, hence the bounds are read, not assumed.
                 if ( !( v is object[,] block ) )

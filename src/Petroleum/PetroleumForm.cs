@@ -103,10 +103,10 @@ namespace ZenraRo.Petroleum
             // one unchecks the other and this handler fires once per switch either way.
             metricUnits.CheckedChanged += delegate { ChangeSystem(); };
 
-            Button copy = Command("Inputs from Selection", "Takes the numbers in the selected cells, in reading order, as the inputs from the top down", InputsFromSelection);
-            Button paste = Command("Results to Sheet", "Writes the inputs and the results as a small table that starts at the active cell", ResultsToSheet);
+            Button fromSelection = Command("Inputs from Selection", "Takes the numbers in the selected cells, in reading order, as the inputs from the top down", InputsFromSelection);
+            Button toSheet = Command("Results to Sheet", "Writes the inputs and the results as a small table that starts at the active cell", ResultsToSheet);
             Button close = Command("Close", null, Close);
-            strip.Controls.AddRange(new Control[] { oilfield, metricUnits, copy, paste, close });
+            strip.Controls.AddRange(new Control[] { oilfield, metricUnits, fromSelection, toSheet, close });
 
             page = new Panel { Dock = DockStyle.Fill, AutoScroll = true, Padding = new Padding(14, 10, 10, 6), BackColor = Color.White };
 
@@ -381,8 +381,8 @@ namespace ZenraRo.Petroleum
                 if (presets.SelectedIndex < 1) return;
                 // Index 0 is the "(common values)" prompt, so preset n sits at list index n + 1.
                 // Like examples, a preset value is read as being in the oilfield unit.
-                double si = row.Field.Presets[presets.SelectedIndex - 1].Value;
-                row.Box.Text = Figure(row.Selected.FromSi(row.Field.Oilfield.ToSi(si)));
+                double preset = row.Field.Presets[presets.SelectedIndex - 1].Value;
+                row.Box.Text = Figure(row.Selected.FromSi(row.Field.Oilfield.ToSi(preset)));
             };
             return presets;
         }
