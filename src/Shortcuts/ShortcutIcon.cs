@@ -15,32 +15,32 @@ namespace ZenraRo.Shortcuts
         {
             // Format32bppArgb keeps the corners outside the rounded tile transparent.
             Bitmap image = new Bitmap(size, size, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-            using (Graphics gph = Graphics.FromImage(image))
+            using (Graphics graphics = Graphics.FromImage(image))
             using (Pen stroke = new Pen(Color.White, size <= 20 ? 2.8f : 2.2f))
             using (SolidBrush fill = new SolidBrush(Tile))
             {
                 stroke.LineJoin = LineJoin.Round;
                 stroke.StartCap = LineCap.Round;
                 stroke.EndCap = LineCap.Round;
-                gph.SmoothingMode = SmoothingMode.AntiAlias;
-                gph.PixelOffsetMode = PixelOffsetMode.HighQuality;
-                gph.Clear(Color.Transparent);
+                graphics.SmoothingMode = SmoothingMode.AntiAlias;
+                graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
+                graphics.Clear(Color.Transparent);
 
                 // The half-pixel inset and size - 1 keep the anti-aliased edge inside the bitmap;
                 // the corner radius is a fixed share of the size, 16 / 5.5 ≈ 2.9 pixels at 16.
                 using (GraphicsPath tile = Rounded(new RectangleF(0.5f, 0.5f, size - 1, size - 1), size / 5.5f))
                 {
-                    gph.FillPath(fill, tile);
+                    graphics.FillPath(fill, tile);
                 }
 
                 // The key is drawn on a 32-unit square, scaled to the size
                 // asked for.
-                gph.ScaleTransform(size / 32f, size / 32f);
+                graphics.ScaleTransform(size / 32f, size / 32f);
                 using (GraphicsPath key = Rounded(new RectangleF(6f, 7f, 20f, 18f), 4f))
                 {
-                    gph.DrawPath(stroke, key);
+                    graphics.DrawPath(stroke, key);
                 }
-                gph.DrawLines(stroke, new[]
+                graphics.DrawLines(stroke, new[]
                 {
                     new PointF(11.5f, 19f), new PointF(16f, 13f), new PointF(20.5f, 19f),
                 });

@@ -102,14 +102,14 @@ namespace ZenraRo.Tools
             Outcome done = new Outcome();
             if (selection == null) return done;
 
-            foreach (Excel.Comment raw in Comments(selection.Worksheet, selection))
+            foreach (Excel.Comment comment in Comments(selection.Worksheet, selection))
             {
-                Excel.Range cell = (Excel.Range)raw.Parent;
+                Excel.Range cell = (Excel.Range)comment.Parent;
 
                 // A formula is never written over.
                 if (Convert.ToBoolean(cell.HasFormula)) { done.Formulas += 1; continue; }
 
-                string text = raw.Text();
+                string text = comment.Text();
                 // The apostrophe stops comment text that starts with these characters from being
                 // read as a formula.
                 if (text.Length > 0 && "=+-@".IndexOf(text[0]) >= 0)
@@ -140,16 +140,16 @@ namespace ZenraRo.Tools
             stretch = Sel.Visible(stretch);
             if (stretch == null) return done;
 
-            foreach (Excel.Range held in stretch.Cells)
+            foreach (Excel.Range cell in stretch.Cells)
             {
-                Excel.Range cell = Sel.Beside(held, columnOffset);
+                Excel.Range source = Sel.Beside(cell, columnOffset);
                 // Beside gives null where the offset leaves the sheet.
-                if (cell == null) { done.Skipped += 1; continue; }
+                if (source == null) { done.Skipped += 1; continue; }
 
-                string text = Convert.ToString(cell.Text);
+                string text = Convert.ToString(source.Text);
                 if (string.IsNullOrEmpty(text)) continue;   // nothing to put, nothing changed
 
-                if (SetComment(held, text)) done.Changed += 1; else done.Skipped += 1;
+                if (SetComment(cell, text)) done.Changed += 1; else done.Skipped += 1;
             }
             return done;
         }
@@ -165,11 +165,11 @@ namespace ZenraRo.Tools
 
             foreach (Excel.Worksheet ws in sheets)
             {
-                foreach (Excel.Comment thing in Comments(ws, within))
+                foreach (Excel.Comment comment in Comments(ws, within))
                 {
                     try
                     {
-                        Excel.TextFrame frame = thing.Shape.TextFrame;
+                        Excel.TextFrame frame = comment.Shape.TextFrame;
                         // Characters() with no arguments covers all of the comment's text.
                         frame.Characters().Font.Size = size;
                         // AutoSize resizes the shape to the new text size.

@@ -28,7 +28,7 @@ namespace ZenraRo.Tools
                  : Excel.XlSheetVisibility.xlSheetVisible;
         }
 
-        private static void Show(dynamic sheet, Excel.XlSheetVisibility how)
+        private static void SetVisibility(dynamic sheet, Excel.XlSheetVisibility how)
         {
             if (sheet is Excel.Worksheet worksheet) worksheet.Visible = how;
             else if (sheet is Excel.Chart chart) chart.Visible = how;
@@ -142,7 +142,7 @@ namespace ZenraRo.Tools
                 if (how != Excel.XlSheetVisibility.xlSheetVisible)
                 {
                     was.Add(new KeyValuePair<string, Excel.XlSheetVisibility>(NameOf(sheet), how));
-                    Show(sheet, Excel.XlSheetVisibility.xlSheetVisible);
+                    SetVisibility(sheet, Excel.XlSheetVisibility.xlSheetVisible);
                 }
                 // Moving with no Before or After makes Excel create a new workbook for the sheet;
                 // every later sheet is placed after the last sheet of that workbook so the order
@@ -160,7 +160,7 @@ namespace ZenraRo.Tools
             // visible.
             if (created != null && was.Count < moved)
                 foreach (KeyValuePair<string, Excel.XlSheetVisibility> hidden in was)
-                    Show(created.Sheets[hidden.Key], hidden.Value);
+                    SetVisibility(created.Sheets[hidden.Key], hidden.Value);
             return created;
         }
 

@@ -486,14 +486,14 @@ namespace ZenraRo.Tools
                     "The first number", "The numbers between first and last", "The last number");
                 ComboBox whereBox = dialog.AskChoice("Write it:", lastNumberTarget,
                     "Into the next column", "Over the cell itself");
-                CheckBox textBox = dialog.AskYesNo("Keep it as text (leading zeros stay)", lastNumberAsText);
+                CheckBox asTextBox = dialog.AskYesNo("Keep it as text (leading zeros stay)", lastNumberAsText);
                 if (!dialog.Ask(Owner))
                     return;
                 lastNumberStart = startBox.SelectedIndex;
                 lastNumberEnd = endBox.SelectedIndex;
                 lastNumberWhich = whichBox.SelectedIndex;
                 lastNumberTarget = whereBox.SelectedIndex;
-                lastNumberAsText = textBox.Checked;
+                lastNumberAsText = asTextBox.Checked;
             }
             // The combo indexes are cast straight to the CellTools enums, so the order of the
             // choices must follow the order of the enum members. Target 0 means the next column.

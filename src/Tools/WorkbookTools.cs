@@ -265,7 +265,7 @@ namespace ZenraRo.Tools
                 // Row advances by each block's height, so pieces sit directly under one another
                 // with no gap and no repeated header.
                 int row = 1;                                    // first free row
-                int sheetHigh = ws.Rows.Count;                  // the merged sheet's row limit
+                int sheetRows = ws.Rows.Count;                  // the merged sheet's row limit
                 int sheetCols = ws.Columns.Count;               // and its column limit
                 foreach (string file in In(folder))
                 {
@@ -295,7 +295,7 @@ namespace ZenraRo.Tools
                             // + 3 counts the three source columns in front. A block that would
                             // pass the sheet's last row or column is reported and skipped, and row
                             // is left unchanged.
-                            if ((long)row + rows - 1 > sheetHigh || columns + 3 > sheetCols)
+                            if ((long)row + rows - 1 > sheetRows || columns + 3 > sheetCols)
                             {
                                 // say which sheet of what didn't fit, and go on
                                 g.Problems.Add(Path.GetFileName(file) + ", sheet " + srcSheet.Name
